@@ -128,7 +128,7 @@ namespace Zenvatix.Libs.SimplUtility
 				Id = 0,
 				Name = "BACnet CSV file path",
 				Description = "The full path to the CSV BACnet description document",
-				ArgType = TransformerArg.SupportedType.File,
+				ArgType = TransformerArg.SupportedType.FilePath,
 				Mandatory = true,
 				ArgValue = _filePath,
 				ArgData = new Dictionary<string, object>

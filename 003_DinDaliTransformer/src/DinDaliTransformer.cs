@@ -130,7 +130,7 @@ namespace DinDaliTransformer
                         Id = (int) ArgId.ProcessorType,
                         Name = "Processor Type",
                         Description = "The name of the processor type the program will be built for",
-                        ArgType = TransformerArg.SupportedType.ProcessorType,
+                        ArgType = TransformerArg.SupportedType.Processor,
                         Mandatory = true,
                         ArgValue = "CP3",
                         ArgData = new Dictionary<string, object> {

@@ -113,10 +113,9 @@ namespace Zenvatix.Libs.SimplUtility
         public SimplUtility(LogLine outDlg)
         {
             this.output = outDlg;
-            // Creates the SIMPL automation object through COM from its class ID rather than by
-            // new, so the cast throws InvalidCastException when the object cannot be created as
-            // SmpWinLt.
-            simplWindows = (SmpWinLt)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid(Constants.strSmplltSMPWINLT)));
+            // Creates the SIMPL automation object; with SimplLite's imported type library, new on
+            // its coclass creates SIMPL's COM object.
+            simplWindows = new SmpWinLt();
         }
 
         /// <summary>
@@ -2207,6 +2206,20 @@ namespace Zenvatix.Libs.SimplUtility
                 DoLog(LogLevel.Notice, string.Format("Samity check changed address for '{0}' from '{1}' to '{2}'.", displayName, address, newAddress));
             }
             return newAddress;
+        }
+
+        private bool AddConnections(int parentHandle, List<SignalNode> connections, Dictionary<string, string> labelReplacements)
+        {
+            foreach (SignalNode connection in connections)
+            {
+                int sigHandle = GetSigHandle(FixLabels(connection.SignalName, labelReplacements));
+                if (simplWindows.connectSignal(sigHandle, parentHandle, connection.Cue) != 0)
+                {
+                    DoLog(LogLevel.Error, "Could not connect signal '" + connection.SignalName + "' to '" + connection.Cue + "'");
+                    return false;
+                }
+            }
+            return true;
         }
 
         private bool AddConnections(int parentHandle, List<CompositeEthernetDeviceNode> connections, IResolver resolver, 

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Zenvatix.Libs.SimplUtility;
 using Zenvatix.Apps.Simplified.Model.SymbolPatterns;
 using Zenvatix.Apps.Simplified.Model.DevicePatterns;
-using Zenvatix.Apps.Simplified.Model.DevicePatterns.SimplWin;
 
 namespace Zenvatix.Apps.ConfigToCode.SimplSupport
 {

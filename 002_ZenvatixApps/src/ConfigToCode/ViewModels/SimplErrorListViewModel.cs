@@ -27,7 +27,7 @@ namespace Zenvatix.Apps.ConfigToCode.ViewModels
 
         void OnCopy()
         {
-
+            System.Windows.Forms.Clipboard.SetText(string.Join(System.Environment.NewLine, ListItems));
         }
     }
 }
