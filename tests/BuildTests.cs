@@ -88,6 +88,16 @@ public class BuildTests
     {
         string dir = Support.NewDir();
         File.WriteAllText(Path.Combine(dir, "List.umc"), "smart object");
+        // An included logic manifest's dependency in the user's macro folder.
+        string userFolder = Support.NewDir();
+        Environment.SetEnvironmentVariable(SmpWinLt.UserFolderVariable, userFolder);
+        Directory.CreateDirectory(Path.Combine(userFolder, "Macros"));
+        File.WriteAllText(Path.Combine(userFolder, "Macros", "Macro.umc"), "macro");
+        Support.WriteManifest(Path.Combine(dir, "extra.xml"), new Manifest
+        {
+            Dependencies = new List<string> { "{UserMacros}/Macro.umc" },
+            Logic = new List<LogicNode> { new SymbolNode { SymbolName = "Macro.umc", Comment = "|room| macro" } }
+        });
         Support.WriteManifest(Path.Combine(dir, "keypad.xml"), new Manifest
         {
             Devices = new DeviceTree { CresnetDevices = new List<CresnetDeviceTreeNode> { new CresnetDeviceNode { DeviceType = "Keypad", Connections = new List<SignalNode> { new DrivingSourceSignalNode { Cue = "Press", SignalName = "|room|_Press" } } } } }
@@ -117,7 +127,11 @@ public class BuildTests
                     }
                 }
             },
-            Logic = new List<LogicNode> { new SymbolNode { SymbolName = "Analog Concentrator" } }
+            Logic = new List<LogicNode>
+            {
+                new SymbolNode { SymbolName = "Analog Concentrator" },
+                new ExternalLogicManifestNode { ExternalManifest = "extra.xml", Substitutions = new List<Substitution> { new Substitution { Pattern = "room", Value = "Lab" } } }
+            }
         };
         SimplUtility util = NewUtility(new List<string>());
         string output = Path.Combine(dir, "out", "offices.smw");
@@ -131,6 +145,8 @@ public class BuildTests
         Assert.Contains("device\tcode=9001\tname=Keypad\tid=1A\tlocation=Hall\n      symbol\tcode=9001\tcomment=\tcommented=0\tmarked=0\n        param\tname=Backlight\tvalue=50%\n        symbol\tcode=20\tcomment=\tcommented=0\tmarked=0\n  slot\tpos=2\tfull=1\n", program);
         Assert.Contains("device\tcode=9001\tname=Keypad\tid=2B\tlocation=\n      symbol\tcode=9001\tcomment=\tcommented=0\tmarked=0\n        pin\tcue=Press\tsignal=Office_Press\n", program);
         Assert.Contains("device\tcode=8001\tname=DIN-DALI-2 (Ethernet)\tid=0C", program);
+        Assert.True(File.Exists(Path.Combine(dir, "out", "Macro.umc")));
+        Assert.Contains("logic\n  symbol\tcode=21\tcomment=\tcommented=0\tmarked=0\n  symbol\tcode=Macro.umc\tcomment=Lab macro\t", program);
         Assert.Contains("symbol\tcode=List.umc\tcomment=\tcommented=0\tmarked=0\n          pin\tcue=Item\tsignal=Pick\n          param\tname=Smart Object ID\tvalue=3d\n", program);
     }
 

@@ -18,11 +18,11 @@ namespace Zenvatix.Apps.Simplified.Views.Dialogs
         public UnhandledExceptionDialog(Exception e)
         {            
             InitializeComponent();
+            // ToString includes the exception type, message, stack trace and any inner exceptions.
+            Message = e.ToString();
             // The dialog is its own binding source, so the TextBox binding to Message resolves
             // here.
             DataContext = this;
-            // ToString includes the exception type, message, stack trace and any inner exceptions.
-            Message = e.ToString();
         }
 
         private void OnContinue(object sender, RoutedEventArgs e)
