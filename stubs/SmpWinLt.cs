@@ -195,7 +195,7 @@ namespace SimplLite
         {
             Node slot = FindDevice(slotHandle);
             if (slot == null)
-                return Fail(103, "There is no slot with handle {0}.", slotHandle);
+                return -1;
             if (deviceCode <= 0)
                 return Fail(104, "There is no device with code {0}.", deviceCode);
             if (slot.Full)
@@ -212,7 +212,7 @@ namespace SimplLite
         {
             Node node = FindDevice(handle);
             if (node == null)
-                return Fail(106, "There is no device with handle {0}.", handle);
+                return -1;
             node.Location = location ?? "";
             return 0;
         }
@@ -227,7 +227,7 @@ namespace SimplLite
         {
             Node node = FindDevice(handle);
             if (node == null)
-                return Fail(106, "There is no device with handle {0}.", handle);
+                return -1;
             node.Id = id ?? "";
             return 0;
         }
@@ -236,7 +236,7 @@ namespace SimplLite
         {
             Node device = FindDevice(deviceHandle);
             if (device == null)
-                return Fail(106, "There is no device with handle {0}.", deviceHandle);
+                return -1;
             if (device.Symbol == null)
             {
                 device.Symbol = NewNode(null, 0, true);
