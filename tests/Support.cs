@@ -7,6 +7,8 @@ using System.Threading;
 using Zenvatix.Apps.ConfigToCode.SimplSupport;
 using Zenvatix.Libs.SimplUtility;
 
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 /// <summary>
 /// Files the tests write: a DIN-DALI-2 site, a BACnet site, and the loaded SIMPL libraries.
 /// Paths handed to the generators use backslashes, as the generators join paths with them.
