@@ -504,9 +504,9 @@ namespace SimplLite
 
         public int getErrorLogItemCount() { return _log.Count; }
         public int getErrorLogHighestSeverity() { return _log.Count == 0 ? 0 : _log.Max(e => e.Severity); }
-        public int getErrorLogItemSeverity(int item) { return LogItem(item) == null ? 0 : LogItem(item).Severity; }
-        public int getErrorLogCode(int item) { return LogItem(item) == null ? 0 : LogItem(item).Code; }
-        public string getErrorLogItemText(int item) { return LogItem(item) == null ? "" : LogItem(item).Text; }
+        public int getErrorLogItemSeverity(int item) { return LogItem(item)?.Severity ?? 0; }
+        public int getErrorLogCode(int item) { return LogItem(item)?.Code ?? 0; }
+        public string getErrorLogItemText(int item) { return LogItem(item)?.Text ?? ""; }
 
         private LogEntry LogItem(int item) { return item >= 1 && item <= _log.Count ? _log[item - 1] : null; }
 
