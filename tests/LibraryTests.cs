@@ -25,6 +25,7 @@ public class LibraryTests
         Assert.Equal("Extra", variableInputs.Cues[1].Name);
         Assert.Equal(new[] { 1, 16, 100 }, new[] { variableInputs.MinCount, variableInputs.MaxCount, variableInputs.JoinOffset });
         Assert.Equal(new[] { "CCT_Recall", "Fade_Rate" }, dali.ParameterBlocks[0].Cues.Values.Select(c => c.Name));
+        Assert.Equal(SymbolPatternCue.CueType.Analog, dali.ParameterBlocks[0].Cues[1].Type);
         // Counts that no line gives come from the block's cues when the symbol is completed.
         SymbolPattern concentrator = library.Symbols[20];
         Assert.Equal(new[] { 2, 2 }, new[] { concentrator.InputBlocks[0].MinCount, concentrator.InputBlocks[0].MaxCount });
@@ -49,6 +50,23 @@ public class LibraryTests
         Assert.Equal(DevicePattern.ProductState.Obsolete, library.FindDeviceByName("cp3n").ProdState);
         Assert.Equal(DevicePattern.AddressFormat.Hex, library.FindDeviceByCode(8001).AddrFormat);
         Assert.Equal(new List<string> { "ethernet slot" }, library.FindDeviceByCode(8001).OccupyingSlots);
+
+        // An expand slot defined later in the file, one defined nowhere, and a device that occupies no slot.
+        string file = Path.Combine(Support.NewDir(), "late.tio");
+        File.WriteAllLines(file, new[]
+        {
+            "[BEGIN]", "ObjTp=Slot", "Name=Processor Slot", "Transport=Cresnet", "[END]",
+            "[BEGIN]", "ObjTp=IoDevice", "Name=Rack", "Code=1", "Occupy1=Processor Slot", "Expand1=Late Slot", "Expand2=Nowhere", "[END]",
+            "[BEGIN]", "ObjTp=IoDevice", "Name=Loose", "Code=2", "Fixed1=Rack", "[END]",
+            "[BEGIN]", "ObjTp=Slot", "Name=Late Slot", "Transport=BACnet", "[END]",
+        });
+        library = new DevicePatternSerialiser().LoadTioFromFile(file);
+        List<int> devices;
+        Assert.Equal("Late Slot", library.FindDeviceByCode(1).Slots[0].SlotOrDeviceRef.Name);
+        Assert.Null(library.FindDeviceByCode(1).Slots[1].SlotOrDeviceRef);
+        Assert.Equal(1, library.FindSlotIndexForTransport(1, DevicePattern.Transport.BACnet, 1, out devices));
+        Assert.Equal(-1, library.FindSlotIndexForTransport(1, DevicePattern.Transport.Ethernet, 1, out devices));
+        Assert.Equal(DevicePattern.Transport.None, library.FindDeviceByCode(2).Slots[0].SlotOrDeviceRef.SlotTransport);
     }
 
     [Fact]

@@ -66,6 +66,22 @@ public class ProgramTests
     }
 
     [Fact]
+    public void CancellingTheFolderDialogKeepsTheFolder()
+    {
+        string dir = Support.NewDir() + Path.DirectorySeparatorChar;
+        TransformerArg arg = new TransformerArg { Name = "Output", ArgType = TransformerArg.SupportedType.DirectoryPath, ArgValue = dir };
+        TransformerDirPathParamViewModel folder = new TransformerDirPathParamViewModel(StartProgram(), arg);
+        System.Windows.Forms.Timer cancel = new System.Windows.Forms.Timer { Interval = 500 };
+        cancel.Tick += (s, e) => { foreach (System.Windows.Forms.Form form in System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().ToList()) form.Close(); };
+        cancel.Start();
+
+        folder.OpenDirCommand.Execute();
+
+        cancel.Dispose();
+        Assert.Equal(dir, folder.DirPath);
+    }
+
+    [Fact]
     public void RefusesAGeneratorThatNeedsCreditsAndCannotDemo()
     {
         MainWindowViewModel program = StartProgram();

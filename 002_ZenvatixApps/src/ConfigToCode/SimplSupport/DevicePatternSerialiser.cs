@@ -269,10 +269,10 @@ namespace Zenvatix.Apps.ConfigToCode.SimplSupport
                             _tmpDevice.Slots.Add(null);
                         }
 
-                        // No forward reference is kept for expand slots, so the slot must be
-                        // defined earlier in the file or the reference stays null.
+                        // The slot's name is kept too, so ResolveSlotRefs can find a slot that
+                        // the file defines later.
                         DevicePattern slotTmp = library.FindSlotByName(value);
-                        _tmpDevice.Slots[index1] = new DevicePattern.DeviceSlotReference() { SlotOrDeviceRef = slotTmp, Type = DevicePattern.DeviceSlotReference.SlotType.Expand };
+                        _tmpDevice.Slots[index1] = new DevicePattern.DeviceSlotReference() { SlotOrDeviceRef = slotTmp, DeviceFwdRef = value, Type = DevicePattern.DeviceSlotReference.SlotType.Expand };
                     }
                     else if (token == ParseToken.Transport)
                     {
@@ -431,14 +431,14 @@ namespace Zenvatix.Apps.ConfigToCode.SimplSupport
                         {
                             if( slot.SlotOrDeviceRef == null )
                             {
-                                // An unresolved name gives null here, and the transport check just
-                                // below then throws.
-                                slot.SlotOrDeviceRef = lib.FindDeviceByName(slot.DeviceFwdRef);
+                                // Fixed slots name a device and expand slots a slot. A name that the
+                                // file never defines leaves the reference null.
+                                slot.SlotOrDeviceRef = (slot.Type == DevicePattern.DeviceSlotReference.SlotType.Expand) ? lib.FindSlotByName(slot.DeviceFwdRef) : lib.FindDeviceByName(slot.DeviceFwdRef);
                             }
 
                             // Slots with no transport inherit the transport of the first slot this
-                            // device occupies, which must exist.
-                            if ( slot.SlotOrDeviceRef.SlotTransport == DevicePattern.Transport.None )
+                            // device occupies, if it occupies one.
+                            if ( (slot.SlotOrDeviceRef != null) && (slot.SlotOrDeviceRef.SlotTransport == DevicePattern.Transport.None) && (each.OccupyingSlots.Count > 0) )
                             {
                                 DevicePattern.Transport transport = lib.FindSlotByName(each.OccupyingSlots[0]).SlotTransport;
                                 slot.SlotOrDeviceRef.SlotTransport = transport;

@@ -251,6 +251,10 @@ namespace Zenvatix.Apps.ConfigToCode.SimplSupport
                     _tmpSymbol.AddCue(_tmpSymbol.ParameterBlocks, index1, index2, value);
                     break;
 
+                case ParseToken.ParamType:
+                    _tmpSymbol.SetCueType(_tmpSymbol.ParameterBlocks, index1, index2, SymbolPatternCue.GetCueTypeFromString(value));
+                    break;
+
                 case ParseToken.ParamMin:
                     _tmpSymbol.SetCueMin(_tmpSymbol.ParameterBlocks, index1, Int32.Parse(value));
                     break;

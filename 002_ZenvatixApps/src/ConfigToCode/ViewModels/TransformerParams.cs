@@ -230,6 +230,7 @@ namespace Zenvatix.Apps.ConfigToCode.ViewModels
                 // The setter does not notify, so the view is told about the new path here.
                 RaisePropertyChanged("FilePath");
             }
+            dlg.Dispose();
         }
     }
 
@@ -274,14 +275,15 @@ namespace Zenvatix.Apps.ConfigToCode.ViewModels
                 dlg.SelectedPath = DirPath;
             }
 
-            // The dialog result is not checked, so Cancel still stores the folder the dialog was
-            // showing.
-            dlg.ShowDialog();
+            // Cancel leaves the folder as it was.
+            if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+            {
+                // A trailing separator is always added, e.g. "C:\Out" becomes "C:\Out\".
+                this.DirPath = dlg.SelectedPath + Path.DirectorySeparatorChar;
 
-            // A trailing separator is always added, e.g. "C:\Out" becomes "C:\Out\".
-            this.DirPath = dlg.SelectedPath + Path.DirectorySeparatorChar;
-
-            RaisePropertyChanged("DirPath");
+                RaisePropertyChanged("DirPath");
+            }
+            dlg.Dispose();
         }
     }
 }

@@ -94,7 +94,8 @@ namespace Zenvatix.Apps.Simplified.Model.DevicePatterns
                 // Slots[1], and a match at Slots[3] is returned as 4.
                 for (int currSlot = startSlot - 1; currSlot < dev.Slots.Count; currSlot++)
                 {
-                    if (dev.Slots[currSlot].SlotOrDeviceRef.SlotTransport == transport)
+                    // A slot that the library file never defined has no reference and never matches.
+                    if ((dev.Slots[currSlot].SlotOrDeviceRef != null) && (dev.Slots[currSlot].SlotOrDeviceRef.SlotTransport == transport))
                     {
                         newSlotDevice = FindDevicesForSlot(dev.Slots[currSlot].SlotOrDeviceRef.Name);
                         return currSlot + 1;
