@@ -63,6 +63,8 @@ public class BuildTests
         BACnetTransformer generator = new BACnetTransformer();
         List<TransformerArg> args = Support.Args(generator, Support.WriteBacnetSite(dir), "CP3");
         Manifest manifest = generator.GenerateManifest(args);
+        // A remote host with no device list still gets its carrier.
+        manifest.Devices.BACnetDevices.Add(new BACnetRemoteHostDeviceNode());
         SimplUtility util = NewUtility(new List<string>());
         string output = Path.Combine(dir, generator.OutputFileName);
 
@@ -78,6 +80,7 @@ public class BuildTests
         Assert.Contains("param\tname=Units\tvalue=62", program);
         Assert.Contains("device\tcode=3049\tname=", program);
         Assert.Contains("device\tcode=7010\tname=Remote Host 1", program);
+        Assert.Contains("device\tcode=7010\tname=Remote Host 2", program);
         Assert.Contains("device\tcode=3058\tname=", program);
         Assert.Contains("  symbol\tcode=10\tcomment=BACnet Logic\tcommented=0\tmarked=0\n    symbol\tcode=20\tcomment=[BACnet-03] alarm", program);
         Assert.Contains("pin\tcue=i1\tsignal=CH1_Alarm", program);
@@ -160,6 +163,9 @@ public class BuildTests
         Assert.Equal("(LocalError):1: Could not create program for processor 'NOPE' - I looked in multiple places, and couldn't find it.", util.GetErrors().Single());
 
         manifest.ProgramInfo.ProcessorDeviceName = "CP3";
+        // Without a resolver no processor name resolves.
+        Assert.False(util.Build(manifest, null, "x.smw", null));
+        Assert.Equal("(LocalError):1: Could not create program for processor 'CP3' - I looked in multiple places, and couldn't find it.", util.GetErrors().Single());
         manifest.Logic.Add(new SymbolNode { SymbolName = "Unknown" });
         Assert.False(util.Build(manifest, null, Path.Combine(Support.NewDir(), "x.smw"), Resolver));
         Assert.Equal("(LocalError):1: Can't find a matching registered symbol for 'Unknown'", util.GetErrors().Single());

@@ -79,7 +79,9 @@ public class SimplUtilityTests
         Assert.True(util.HasErrors);
         Assert.Equal(2, util.MessageCount);
         util.ReportSimplMessages("Report {0}", 1);
-        Assert.Equal(new[] { "Info Report 1", "Error " + errors[0] }, log.Skip(log.Count - 2));
+        Assert.Equal(new[] { "Info Report 1", "Info Elements are returned as (Severity)Library:Error Message.", "Error " + errors[0] }, log.Skip(log.Count - 3));
+        // Without a log delegate the report goes nowhere.
+        new SimplUtility(null).ReportSimplMessages("Report");
         Assert.False(util.CreateArchive());
         Assert.True(util.CleanUp());
         Assert.Equal(new[] { errors[1].Replace(":2:", ":1:") }, util.GetErrors());

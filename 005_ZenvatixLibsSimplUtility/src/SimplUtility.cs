@@ -119,8 +119,7 @@ namespace Zenvatix.Libs.SimplUtility
         }
 
         /// <summary>
-        /// Returns the caller's log delegate, which can be null. Callers that invoke it directly
-        /// without ?. will throw NullReferenceException when no delegate was supplied.
+        /// Returns the caller's log delegate, which can be null, so callers invoke it with ?.
         /// </summary>
         private LogLine DoLog()
         {
@@ -386,17 +385,16 @@ namespace Zenvatix.Libs.SimplUtility
             Dictionary<string, string> outputMapping, Dictionary<string, string> parameterMapping, 
             bool removeOldRefs, bool completeSymbols, IResolver resolver)
         {
-            // Only a negative code is treated as not found here. A zero code from the library
-            // lookup carries on into the search.
+            // A code of zero or below means the name was not found.
             int oldModuleCode = ResolveSymbolCodeFromName(resolver, oldModuleName);
-            if (oldModuleCode < 0)
+            if (oldModuleCode <= 0)
             {
                 DoLog(LogLevel.Error, "Module library name is invalid, or cannot be found. Cannot replace " + oldModuleName);
                 return 0;
             }
 
             int newModuleCode = ResolveSymbolCodeFromName(resolver, newModuleName);
-            if (newModuleCode < 0)
+            if (newModuleCode <= 0)
             {
                 DoLog(LogLevel.Error, "Module library name is invalid, or cannot be found. Cannot replace with " + newModuleName);
                 return 0;
@@ -704,7 +702,7 @@ namespace Zenvatix.Libs.SimplUtility
             if (string.IsNullOrEmpty(error))
                 return true;
 
-            DoLog().Invoke(LogLevel.Error, "An error was reported while creating a project archive: " + error);
+            DoLog()?.Invoke(LogLevel.Error, "An error was reported while creating a project archive: " + error);
             return false;
         }
 
@@ -745,7 +743,7 @@ namespace Zenvatix.Libs.SimplUtility
                 ReportSimplMessages("An error occurred opening the file: {0}", ret);
                 return false;
             }
-            DoLog().Invoke(LogLevel.Info, "Project file opened and loaded: " + inFilePath);
+            DoLog()?.Invoke(LogLevel.Info, "Project file opened and loaded: " + inFilePath);
             return true;
         }
 
@@ -880,13 +878,13 @@ namespace Zenvatix.Libs.SimplUtility
         /// <param name="msg">A message to prepend to the log before the error messages.</param>
         public void ReportSimplMessages(string msg)
         {
-            this.DoLog().Invoke(LogLevel.Info, msg);
+            this.DoLog()?.Invoke(LogLevel.Info, msg);
 
             int numItems = simplWindows.getErrorLogItemCount();
-            // With an empty log, only the format hint line is written and nothing else follows.
+            // The format hint heads the log; with an empty log nothing else follows.
+            this.DoLog()?.Invoke(LogLevel.Info, "Elements are returned as (Severity)Library:Error Message.");
             if (numItems == 0)
             {
-                this.DoLog().Invoke(LogLevel.Info, "Elements are returned as (Severity)Library:Error Message.");
                 return;
             }
             // The SIMPL error log is indexed from 1 to the item count, inclusive.
@@ -911,7 +909,7 @@ namespace Zenvatix.Libs.SimplUtility
                         // reported.
                         throw new NotImplementedException("I haven't implemented a severity for severity " + simplWindows.getErrorLogItemSeverity(item).ToString());
                 }
-                DoLog().Invoke(sev, string.Format(Constants.strSmartError, item, (ErrorLogSeverity)simplWindows.getErrorLogItemSeverity(item), simplWindows.getErrorLogCode(item), simplWindows.getErrorLogItemText(item)));
+                DoLog()?.Invoke(sev, string.Format(Constants.strSmartError, item, (ErrorLogSeverity)simplWindows.getErrorLogItemSeverity(item), simplWindows.getErrorLogCode(item), simplWindows.getErrorLogItemText(item)));
             }
         }
 
@@ -1012,8 +1010,7 @@ namespace Zenvatix.Libs.SimplUtility
             simplWindows.RefreshSymbolLibWithOptions(outDir, 1);
             DoLog(LogLevel.Info, "Path loaded OK");
 
-            // Devices are only added when a resolver is given. Attributes has already called the
-            // resolver without a null check, though.
+            // Devices are only added when a resolver is given.
             if (resolver != null)
             {
                 DoReport?.Invoke(4, 7, "Resolving devices");
@@ -1078,7 +1075,7 @@ namespace Zenvatix.Libs.SimplUtility
             {
                 ReportSimplMessages("There are messages present, but compilation was still able to continue: {0}", nRet);
             }
-            DoLog().Invoke(LogLevel.Info, "Program complied.");
+            DoLog()?.Invoke(LogLevel.Info, "Program complied.");
             return true;
         }
 
@@ -1093,10 +1090,10 @@ namespace Zenvatix.Libs.SimplUtility
             DoLog(LogLevel.Info, "Storing attributes");
             // Start with a new program for this manifest.
             int code;
-            // A processor value of 0 means it could not be resolved. The program is only closed
-            // and replaced after this check passes, so a failed lookup leaves the current program
-            // open.
-            int processor = resolver.ResolveDeviceName(manifest.ProgramInfo.ProcessorDeviceName);
+            // A processor value of 0 means it could not be resolved, as without a resolver. The
+            // program is only closed and replaced after this check passes, so a failed lookup
+            // leaves the current program open.
+            int processor = (resolver == null) ? 0 : resolver.ResolveDeviceName(manifest.ProgramInfo.ProcessorDeviceName);
             if (processor == 0)
             {
                 DoLog(LogLevel.Error, string.Format("Could not create program for processor '{0}' - I looked in multiple places, and couldn't find it.", manifest.ProgramInfo.ProcessorDeviceName));
@@ -1189,7 +1186,7 @@ namespace Zenvatix.Libs.SimplUtility
                     {
                         string dllXml = Path.ChangeExtension(srcFile, ".xml");
                         if (!File.Exists(dllXml))
-                            DoLog(LogLevel.Error, "DLL copied, but XML description wasn't avaialble (and may cause problems): " + Path.GetFileName(dllXml));
+                            DoLog(LogLevel.Notice, "DLL copied, but XML description wasn't avaialble (and may cause problems): " + Path.GetFileName(dllXml));
                         else
                             File.Copy(dllXml, Path.Combine(dir, Path.GetFileName(dllXml)), true);
                     }
@@ -1581,11 +1578,11 @@ namespace Zenvatix.Libs.SimplUtility
 
                     if (dvcs == null || dvcs.Count == 0)
                     {
-                        DoLog().Invoke(LogLevel.Error, "The list of compatible devices for BACnet is empty! Cannot proceed.");
+                        DoLog()?.Invoke(LogLevel.Error, "The list of compatible devices for BACnet is empty! Cannot proceed.");
                         return false;
                     }
                     if (dvcs.Count > 1)
-                        DoLog().Invoke(LogLevel.Notice, string.Format("Multiple compatible devices were returned for BACnet type, using the first one found '{0}' . . .", simplWindows.getLibraryDeviceName(dvcs[0])));
+                        DoLog()?.Invoke(LogLevel.Notice, string.Format("Multiple compatible devices were returned for BACnet type, using the first one found '{0}' . . .", simplWindows.getLibraryDeviceName(dvcs[0])));
 
                     // FindControlSystem can return -1, which is passed on here as the parent
                     // handle without a check.
@@ -1600,7 +1597,7 @@ namespace Zenvatix.Libs.SimplUtility
                     }
                     else
                     {
-                        DoLog().Invoke(LogLevel.Error, "An error while adding the Canista BACnet Host Device.");
+                        DoLog()?.Invoke(LogLevel.Error, "An error while adding the Canista BACnet Host Device.");
                         return false;
                     }
                 }
@@ -1778,7 +1775,7 @@ namespace Zenvatix.Libs.SimplUtility
 
             if (entCarrierSlot == 0 || remCarrierDev == 0)
             {
-                DoLog().Invoke(LogLevel.Error, "Couldn't locate Entegration or Remote carrier device slots.");
+                DoLog()?.Invoke(LogLevel.Error, "Couldn't locate Entegration or Remote carrier device slots.");
                 return false;
             }
 
@@ -1815,7 +1812,7 @@ namespace Zenvatix.Libs.SimplUtility
                 }
                 else
                 {
-                    DoLog().Invoke(LogLevel.Error, "Only BACnetHostDeviceNodes and BACnetRemoteDeviceNodes are supported at the moment . . .");
+                    DoLog()?.Invoke(LogLevel.Error, "Only BACnetHostDeviceNodes and BACnetRemoteDeviceNodes are supported at the moment . . .");
                     return false;
                 }
             }
@@ -1855,6 +1852,9 @@ namespace Zenvatix.Libs.SimplUtility
                     return false;
                 }
             }
+
+            if (bacNode.Devices == null)
+                bacNode.Devices = new List<BACnetDeviceTreeNode>();
 
             bool retVal = true;
             int pos = 1;
