@@ -88,6 +88,12 @@ public class GeneratorTests
         Assert.Equal("2d", loop1Interface.Parameters.Single(p => p.Name == "CCT_Recall").Value);
         Assert.Contains(loop1Interface.Connections, c => c.Cue == "MinCCT_0");
         Assert.Equal(site.Item1, new DinDaliTransformer.DinDaliTransformer().ArgDescriptors.First().ArgValue);
+
+        // A column beyond the eight headings is ignored.
+        File.WriteAllLines(Path.Combine(dir, "site.csv"), new[] { Support.DaliHeadings + ",Notes" }.Concat(Support.DaliRows.Select(r => r + ",x")));
+        manifest = generator.GenerateManifest(Support.DaliArgs(generator, site));
+        Assert.False(generator.HasErrors, string.Join("\n", generator.ErrorLog));
+        Assert.Equal(2, manifest.Logic.OfType<SubSystemNode>().Count());
     }
 
     [Fact]

@@ -475,8 +475,9 @@ namespace DinDaliTransformer
                 parser.HasFieldsEnclosedInQuotes = false;
                 parser.TrimWhiteSpace = true;
 
-                // The first row must be the headings. If the file is empty, this returns null.
-                string[] csvHeadings = parser.ReadFields();
+                // The first row must be the headings. An empty file has none, so the heading check
+                // reports the first one missing.
+                string[] csvHeadings = parser.ReadFields() ?? new string[0];
                 Dictionary<FieldColumns, int> headings = new Dictionary<FieldColumns, int>();
                 for (int i = 0; i < csvHeadings.Length; i++)
                 {
@@ -531,7 +532,7 @@ namespace DinDaliTransformer
                 }
 
                 List<DinDaliDevice> daliDevices;
-                if (!CreateDinDaliModel(parser, headings, out daliDevices))
+                if (!CreateDinDaliModel(parser, headings, csvHeadings.Length, out daliDevices))
                 {
                     return false;
                 }
@@ -545,9 +546,10 @@ namespace DinDaliTransformer
         /// </summary>
         /// <param name="parser">The parser.</param>
         /// <param name="headings">The headings.</param>
+        /// <param name="columnCount">The number of columns in the heading row.</param>
         /// <param name="daliDevices">The dali devices.</param>
         /// <returns>True if the model was successfully built, else false.</returns>
-        private bool CreateDinDaliModel(TextFieldParser parser, Dictionary<FieldColumns, int> headings, out List<DinDaliDevice> daliDevices)
+        private bool CreateDinDaliModel(TextFieldParser parser, Dictionary<FieldColumns, int> headings, int columnCount, out List<DinDaliDevice> daliDevices)
         {
             daliDevices = new List<DinDaliDevice>();
             bool loop1Found = false;
@@ -555,6 +557,8 @@ namespace DinDaliTransformer
 
             while (!parser.EndOfData)
             {
+                // Read before ReadFields, which moves TextFieldParser on to the line after the row.
+                long lineNumber = parser.LineNumber;
                 string[] fields = parser.ReadFields();
                 // Rows that are blank or all empty are skipped. They do not count as errors and do
                 // not change which device or loop is current.
@@ -563,15 +567,9 @@ namespace DinDaliTransformer
                     continue;
                 }
 
-                // Read after ReadFields. TextFieldParser reports the line after the row just read,
-                // or -1 at end of file, so the number in the messages may not match the row
-                // itself.
-                long lineNumber = parser.LineNumber;
-
-                // Compares against the number of recognised headings and not the number of columns
-                // in the heading row. A file with extra or duplicate columns therefore fails on
-                // every data row.
-                if (fields.Length != headings.Keys.Count)
+                // Each row has as many columns as the heading row, which may hold extra or
+                // duplicate columns.
+                if (fields.Length != columnCount)
                 {
                     _errorList.Add($"Incorrect number of columns (line {lineNumber})");
                     return false;
