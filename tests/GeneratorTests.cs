@@ -46,7 +46,7 @@ public class GeneratorTests
         File.WriteAllText(csv, "DataType,ID\nhosted,1\n");
         BACnetTransformer generator = new BACnetTransformer();
 
-        generator.GenerateManifest(Support.Args(generator, csv, "CP3"));
+        Assert.Null(generator.GenerateManifest(Support.Args(generator, csv, "CP3")));
         Assert.Contains("'Name'", generator.ErrorLog.Single());
 
         Assert.Null(generator.GenerateManifest(Support.Args(generator, csv, "")));

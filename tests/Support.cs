@@ -75,6 +75,7 @@ static class Support
         return Args(generator, processor, site.Item1, "33333", site.Item2);
     }
 
+    /// <summary>The last row ends at its last filled cell, as spreadsheets may write it.</summary>
     public const string BacnetCsv =
         "DataType,ID,Name,Units,Omit,Instance,DeviceManifest,LogicManifest,Substitutions\n" +
         "hosted,100,Site Host,,,,,,\n" +
@@ -83,7 +84,7 @@ static class Support
         "bv,3,Skipped,,x,,,logic.xml,\n" +
         "remote,200,Chiller,,,,,,\n" +
         "ao,4,Setpoint,,,CH1,,logic.xml,\n" +
-        "mo,5,Mode,,,,,,\n";
+        "mo,5,Mode\n";
 
     /// <summary>Writes site.csv with its device template and logic manifest into dir.</summary>
     public static string WriteBacnetSite(string dir)

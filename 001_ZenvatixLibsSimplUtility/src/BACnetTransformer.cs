@@ -269,7 +269,10 @@ namespace Zenvatix.Libs.SimplUtility
 				Children = new List<LogicNode>()
 			};
 			manifest.Logic.Add(subSystemNode);
-			LoadCsvAndPopulateBACnetDevices(manifest.Devices.BACnetDevices, subSystemNode.Children, GetArgumentById(args, ArgId.FilePath) as string);
+			if (!LoadCsvAndPopulateBACnetDevices(manifest.Devices.BACnetDevices, subSystemNode.Children, GetArgumentById(args, ArgId.FilePath) as string))
+			{
+				return null;
+			}
 			return manifest;
 		}
 
@@ -306,7 +309,8 @@ namespace Zenvatix.Libs.SimplUtility
 				// field and shifts all later columns.
 				textFieldParser.HasFieldsEnclosedInQuotes = false;
 				textFieldParser.TrimWhiteSpace = true;
-				string[] array = textFieldParser.ReadFields();
+				// An empty file has no headings, so the heading checks report DataType missing.
+				string[] array = textFieldParser.ReadFields() ?? new string[0];
 				Dictionary<FieldColumns, int> dictionary = new Dictionary<FieldColumns, int>();
 				for (int i = 0; i < array.Length; i++)
 				{
@@ -407,8 +411,8 @@ namespace Zenvatix.Libs.SimplUtility
 				{
 					string[] array2 = textFieldParser.ReadFields();
 					// Any non-empty Omit cell skips the row. For example, "x" or "no" both omit
-					// it.
-					if (!dictionary.ContainsKey(FieldColumns.Omit) || string.IsNullOrEmpty(array2[dictionary[FieldColumns.Omit]]))
+					// it. A row may end before its optional cells, which then count as empty.
+					if (!dictionary.ContainsKey(FieldColumns.Omit) || dictionary[FieldColumns.Omit] >= array2.Length || string.IsNullOrEmpty(array2[dictionary[FieldColumns.Omit]]))
 					{
 						// The device id and substitutions are worked out for every row that is not
 						// omitted, header rows included, so the auto numbering counts headers as
@@ -455,7 +459,7 @@ namespace Zenvatix.Libs.SimplUtility
 						// The logic manifest is imported for any row that is not omitted. This
 						// includes header rows and point rows skipped by the omit flag, and each
 						// import uses that row's substitutions.
-						if (dictionary.ContainsKey(FieldColumns.LogicManifest) && !string.IsNullOrEmpty(array2[dictionary[FieldColumns.LogicManifest]]))
+						if (dictionary.ContainsKey(FieldColumns.LogicManifest) && dictionary[FieldColumns.LogicManifest] < array2.Length && !string.IsNullOrEmpty(array2[dictionary[FieldColumns.LogicManifest]]))
 						{
 							logic.Add(new ExternalLogicManifestNode
 							{
@@ -484,7 +488,7 @@ namespace Zenvatix.Libs.SimplUtility
 		private string DeriveDeviceId(Dictionary<FieldColumns, int> headings, string[] fields, ref int deviceIdx)
 		{
 			deviceIdx++;
-			if (!headings.ContainsKey(FieldColumns.Instance) || string.IsNullOrEmpty(fields[headings[FieldColumns.Instance]]))
+			if (!headings.ContainsKey(FieldColumns.Instance) || headings[FieldColumns.Instance] >= fields.Length || string.IsNullOrEmpty(fields[headings[FieldColumns.Instance]]))
 			{
 				return $"[BACnet-{deviceIdx:00}]";
 			}
@@ -506,7 +510,7 @@ namespace Zenvatix.Libs.SimplUtility
 					Value = deviceId
 				}
 			};
-			if (headings.ContainsKey(FieldColumns.Substitutions) && !string.IsNullOrEmpty(fields[headings[FieldColumns.Substitutions]]))
+			if (headings.ContainsKey(FieldColumns.Substitutions) && headings[FieldColumns.Substitutions] < fields.Length && !string.IsNullOrEmpty(fields[headings[FieldColumns.Substitutions]]))
 			{
 				string[] array = fields[headings[FieldColumns.Substitutions]].Split('|');
 				foreach (string text in array)
@@ -724,7 +728,7 @@ namespace Zenvatix.Libs.SimplUtility
 		/// </summary>
 		private bool ProcessDeviceManifest(BACnetDeviceTreeNode node, Dictionary<FieldColumns, int> headings, string[] fields, List<Substitution> subs)
 		{
-			if (headings.ContainsKey(FieldColumns.DeviceManifest) && !string.IsNullOrEmpty(fields[headings[FieldColumns.DeviceManifest]]))
+			if (headings.ContainsKey(FieldColumns.DeviceManifest) && headings[FieldColumns.DeviceManifest] < fields.Length && !string.IsNullOrEmpty(fields[headings[FieldColumns.DeviceManifest]]))
 			{
 				string text = fields[headings[FieldColumns.DeviceManifest]];
 				// The file name is resolved against the folder of the current CSV, because
