@@ -56,10 +56,6 @@ namespace Zenvatix.Libs.SimplUtility
 
 		private List<string> _errorList = new List<string>();
 
-		/// <summary>
-		/// These codes are the same values that ProcessHostedRow and ProcessRemoteDeviceRow write
-		/// as literals, so a change here must be made there too.
-		/// </summary>
 		private const int _HostedBinaryInputObjectCode = 3049;
 
 		private const int _HostedAnalogInputObjectCode = 3051;
@@ -125,7 +121,7 @@ namespace Zenvatix.Libs.SimplUtility
 		{
 			new TransformerArg
 			{
-				Id = 0,
+				Id = (int)ArgId.FilePath,
 				Name = "BACnet CSV file path",
 				Description = "The full path to the CSV BACnet description document",
 				ArgType = TransformerArg.SupportedType.FilePath,
@@ -140,7 +136,7 @@ namespace Zenvatix.Libs.SimplUtility
 				}
 			}, new TransformerArg
 			{
-				Id = 1,
+				Id = (int)ArgId.Processor,
 				Name = "Processor Type",
 				Description = "The model name for the processor to build for",
 				ArgType = TransformerArg.SupportedType.Processor,
@@ -198,12 +194,11 @@ namespace Zenvatix.Libs.SimplUtility
 		}
 
 		/// <summary>
-		/// Matches on TransformerArg.Id, so the ArgId values must stay equal to the Ids in
-		/// ArgDescriptors (0 = file path, 1 = processor).
+		/// Matches on TransformerArg.Id, which ArgDescriptors sets from ArgId.
 		/// </summary>
 		private object GetArgumentById(IEnumerable<TransformerArg> args, ArgId id)
 		{
-			TransformerArg transformerArg = args.FirstOrDefault((TransformerArg a) => a.Id == (int)id);
+			TransformerArg transformerArg = args.FirstOrDefault(a => a.Id == (int)id);
 			if (transformerArg == null)
 			{
 				return null;
@@ -247,15 +242,15 @@ namespace Zenvatix.Libs.SimplUtility
 				return null;
 			}
 			Manifest manifest = new Manifest();
-			string text = GetArgumentById(args, ArgId.Processor) as string;
-			if (string.IsNullOrEmpty(text))
+			string processor = GetArgumentById(args, ArgId.Processor) as string;
+			if (string.IsNullOrEmpty(processor))
 			{
 				_errorList.Add("The processor name is missing.");
 				return null;
 			}
 			manifest.ProgramInfo = new ProgramHeaderInfo
 			{
-				ProcessorDeviceName = text,
+				ProcessorDeviceName = processor,
 				ProgramIdTag = "BACnet"
 			};
 			manifest.Devices = new DeviceTree();
@@ -282,12 +277,12 @@ namespace Zenvatix.Libs.SimplUtility
 		/// </summary>
 		public string GetWorkingDirectory(IEnumerable<TransformerArg> args)
 		{
-			object argumentById = GetArgumentById(args, ArgId.FilePath);
-			if (argumentById == null || string.IsNullOrEmpty(argumentById.ToString()))
+			object filePath = GetArgumentById(args, ArgId.FilePath);
+			if (filePath == null || string.IsNullOrEmpty(filePath.ToString()))
 			{
 				return null;
 			}
-			return Path.GetDirectoryName(Path.GetFullPath(argumentById.ToString()));
+			return Path.GetDirectoryName(Path.GetFullPath(filePath.ToString()));
 		}
 
 		public bool OnSuccessfulCompletion()
@@ -301,99 +296,99 @@ namespace Zenvatix.Libs.SimplUtility
 		/// </summary>
 		private bool LoadCsvAndPopulateBACnetDevices(List<BACnetDeviceTreeNode> devices, List<LogicNode> logic, string filePath)
 		{
-			using (TextFieldParser textFieldParser = new TextFieldParser(filePath))
+			using (TextFieldParser parser = new TextFieldParser(filePath))
 			{
-				textFieldParser.TextFieldType = FieldType.Delimited;
-				textFieldParser.SetDelimiters(",");
+				parser.TextFieldType = FieldType.Delimited;
+				parser.SetDelimiters(",");
 				// Quotes are not treated as enclosing, so a comma inside any cell starts a new
 				// field and shifts all later columns.
-				textFieldParser.HasFieldsEnclosedInQuotes = false;
-				textFieldParser.TrimWhiteSpace = true;
+				parser.HasFieldsEnclosedInQuotes = false;
+				parser.TrimWhiteSpace = true;
 				// An empty file has no headings, so the heading checks report DataType missing.
-				string[] array = textFieldParser.ReadFields() ?? new string[0];
-				Dictionary<FieldColumns, int> dictionary = new Dictionary<FieldColumns, int>();
-				for (int i = 0; i < array.Length; i++)
+				string[] csvHeadings = parser.ReadFields() ?? new string[0];
+				Dictionary<FieldColumns, int> headings = new Dictionary<FieldColumns, int>();
+				for (int i = 0; i < csvHeadings.Length; i++)
 				{
-					FieldColumns? fieldColumns = null;
+					FieldColumns? fieldHeading = null;
 					// Headings are matched case-insensitively and unknown headings are ignored. If
 					// a heading appears twice, the first column wins because of the ContainsKey
 					// check below.
-					switch (array[i].ToLower())
+					switch (csvHeadings[i].ToLower())
 					{
 					case "datatype":
-						fieldColumns = FieldColumns.DataType;
+						fieldHeading = FieldColumns.DataType;
 						break;
 					case "id":
-						fieldColumns = FieldColumns.ObjId;
+						fieldHeading = FieldColumns.ObjId;
 						break;
 					case "name":
-						fieldColumns = FieldColumns.Name;
+						fieldHeading = FieldColumns.Name;
 						break;
 					case "portnumber":
-						fieldColumns = FieldColumns.Port;
+						fieldHeading = FieldColumns.Port;
 						break;
 					case "units":
-						fieldColumns = FieldColumns.Units;
+						fieldHeading = FieldColumns.Units;
 						break;
 					case "covinc":
-						fieldColumns = FieldColumns.COV;
+						fieldHeading = FieldColumns.COV;
 						break;
 					case "sign":
-						fieldColumns = FieldColumns.Signed;
+						fieldHeading = FieldColumns.Signed;
 						break;
 					case "decimals":
-						fieldColumns = FieldColumns.Decimals;
+						fieldHeading = FieldColumns.Decimals;
 						break;
 					case "polarity":
-						fieldColumns = FieldColumns.Polarity;
+						fieldHeading = FieldColumns.Polarity;
 						break;
 					case "states":
-						fieldColumns = FieldColumns.States;
+						fieldHeading = FieldColumns.States;
 						break;
 					case "covsub":
-						fieldColumns = FieldColumns.CovSub;
+						fieldHeading = FieldColumns.CovSub;
 						break;
 					case "scan":
-						fieldColumns = FieldColumns.Scan;
+						fieldHeading = FieldColumns.Scan;
 						break;
 					case "priority":
-						fieldColumns = FieldColumns.Pri;
+						fieldHeading = FieldColumns.Pri;
 						break;
 					case "covlife":
-						fieldColumns = FieldColumns.CovLife;
+						fieldHeading = FieldColumns.CovLife;
 						break;
 					case "logicmanifest":
-						fieldColumns = FieldColumns.LogicManifest;
+						fieldHeading = FieldColumns.LogicManifest;
 						break;
 					case "devicemanifest":
-						fieldColumns = FieldColumns.DeviceManifest;
+						fieldHeading = FieldColumns.DeviceManifest;
 						break;
 					case "omit":
-						fieldColumns = FieldColumns.Omit;
+						fieldHeading = FieldColumns.Omit;
 						break;
 					case "instance":
-						fieldColumns = FieldColumns.Instance;
+						fieldHeading = FieldColumns.Instance;
 						break;
 					case "substitutions":
-						fieldColumns = FieldColumns.Substitutions;
+						fieldHeading = FieldColumns.Substitutions;
 						break;
 					}
-					if (fieldColumns.HasValue && !dictionary.ContainsKey(fieldColumns.Value))
+					if (fieldHeading.HasValue && !headings.ContainsKey(fieldHeading.Value))
 					{
-						dictionary.Add(fieldColumns.Value, i);
+						headings.Add(fieldHeading.Value, i);
 					}
 				}
-				if (!dictionary.ContainsKey(FieldColumns.DataType))
+				if (!headings.ContainsKey(FieldColumns.DataType))
 				{
 					_errorList.Add("The CSV file is missing a column heading (row 1) for 'DataType' (BACnet Object Type)");
 					return false;
 				}
-				if (!dictionary.ContainsKey(FieldColumns.ObjId))
+				if (!headings.ContainsKey(FieldColumns.ObjId))
 				{
 					_errorList.Add("The CSV file is missing a column heading (row 1) for 'ID' (BACnet Object ID)");
 					return false;
 				}
-				if (!dictionary.ContainsKey(FieldColumns.Name))
+				if (!headings.ContainsKey(FieldColumns.Name))
 				{
 					_errorList.Add("The CSV file is missing a column heading (row 1) for 'Name' (BACnet Object UNIQUE Name)");
 					return false;
@@ -402,80 +397,80 @@ namespace Zenvatix.Libs.SimplUtility
 				// in every other case they go to the current remote host.
 				CurrentDeviceType currentDeviceType = CurrentDeviceType.None;
 				int deviceIdx = 0;
-				BACnetHostDeviceNode bACnetHostDeviceNode = new BACnetHostDeviceNode();
-				BACnetRemoteHostDeviceNode bACnetRemoteHostDeviceNode = new BACnetRemoteHostDeviceNode();
+				BACnetHostDeviceNode hostNode = new BACnetHostDeviceNode();
+				BACnetRemoteHostDeviceNode remoteHostNode = new BACnetRemoteHostDeviceNode();
 				// Set while inside a section whose hosted/remote header row is omitted, so that
 				// section's point rows are skipped until the next header that is not omitted.
-				bool flag = false;
-				while (!textFieldParser.EndOfData)
+				bool skipSection = false;
+				while (!parser.EndOfData)
 				{
-					string[] array2 = textFieldParser.ReadFields();
+					string[] fields = parser.ReadFields();
 					// Any non-empty Omit cell skips the row. For example, "x" or "no" both omit
 					// it. A row may end before its optional cells, which then count as empty.
-					if (!dictionary.ContainsKey(FieldColumns.Omit) || dictionary[FieldColumns.Omit] >= array2.Length || string.IsNullOrEmpty(array2[dictionary[FieldColumns.Omit]]))
+					if (!headings.ContainsKey(FieldColumns.Omit) || headings[FieldColumns.Omit] >= fields.Length || string.IsNullOrEmpty(fields[headings[FieldColumns.Omit]]))
 					{
 						// The device id and substitutions are worked out for every row that is not
 						// omitted, header rows included, so the auto numbering counts headers as
 						// well.
-						string text = DeriveDeviceId(dictionary, array2, ref deviceIdx);
-						List<Substitution> list = GenerateSubstitutions(text, dictionary, array2);
-						if (array2[dictionary[FieldColumns.DataType]].ToLower() == "hosted")
+						string deviceId = DeriveDeviceId(headings, fields, ref deviceIdx);
+						List<Substitution> subs = GenerateSubstitutions(deviceId, headings, fields);
+						if (fields[headings[FieldColumns.DataType]].ToLower() == "hosted")
 						{
-							flag = false;
+							skipSection = false;
 							currentDeviceType = CurrentDeviceType.Host;
-							bACnetHostDeviceNode = CreateHostDeviceNode(dictionary, array2);
+							hostNode = CreateHostDeviceNode(headings, fields);
 						}
-						else if (array2[dictionary[FieldColumns.DataType]].ToLower() == "remote")
+						else if (fields[headings[FieldColumns.DataType]].ToLower() == "remote")
 						{
-							flag = false;
+							skipSection = false;
 							currentDeviceType = CurrentDeviceType.RemoteHost;
-							bACnetRemoteHostDeviceNode = CreateRemoteHostDeviceNode(dictionary, array2);
+							remoteHostNode = CreateRemoteHostDeviceNode(headings, fields);
 							// A remote host is added to the device list as soon as its header is
 							// read. The host node is only added once, after the loop, so it always
 							// ends up last in the list.
-							devices.Add(bACnetRemoteHostDeviceNode);
+							devices.Add(remoteHostNode);
 						}
-						else if (!flag)
+						else if (!skipSection)
 						{
 							if (currentDeviceType == CurrentDeviceType.Host)
 							{
-								BACnetHostedDeviceNode bACnetHostedDeviceNode = ProcessHostedRow(dictionary, array2, text, logic, list);
+								BACnetHostedDeviceNode hostedNode = ProcessHostedRow(headings, fields, deviceId, logic, subs);
 								// Points with an unrecognised DataType keep a null DeviceCode and
 								// are dropped here.
-								if (bACnetHostedDeviceNode.DeviceCode.HasValue)
+								if (hostedNode.DeviceCode.HasValue)
 								{
-									bACnetHostDeviceNode.Devices.Add(bACnetHostedDeviceNode);
+									hostNode.Devices.Add(hostedNode);
 								}
 							}
 							else
 							{
-								BACnetRemoteDeviceNode bACnetRemoteDeviceNode = ProcessRemoteDeviceRow(dictionary, array2, text, logic, list);
-								if (bACnetRemoteDeviceNode.DeviceCode.HasValue)
+								BACnetRemoteDeviceNode remoteNode = ProcessRemoteDeviceRow(headings, fields, deviceId, logic, subs);
+								if (remoteNode.DeviceCode.HasValue)
 								{
-									bACnetRemoteHostDeviceNode.Devices.Add(bACnetRemoteDeviceNode);
+									remoteHostNode.Devices.Add(remoteNode);
 								}
 							}
 						}
 						// The logic manifest is imported for any row that is not omitted. This
 						// includes header rows and point rows skipped by the omit flag, and each
 						// import uses that row's substitutions.
-						if (dictionary.ContainsKey(FieldColumns.LogicManifest) && dictionary[FieldColumns.LogicManifest] < array2.Length && !string.IsNullOrEmpty(array2[dictionary[FieldColumns.LogicManifest]]))
+						if (headings.ContainsKey(FieldColumns.LogicManifest) && headings[FieldColumns.LogicManifest] < fields.Length && !string.IsNullOrEmpty(fields[headings[FieldColumns.LogicManifest]]))
 						{
 							logic.Add(new ExternalLogicManifestNode
 							{
-								Comment = "Imported\\\\" + array2[dictionary[FieldColumns.LogicManifest]],
-								ExternalManifest = array2[dictionary[FieldColumns.LogicManifest]],
-								Substitutions = list
+								Comment = "Imported\\\\" + fields[headings[FieldColumns.LogicManifest]],
+								ExternalManifest = fields[headings[FieldColumns.LogicManifest]],
+								Substitutions = subs
 							});
 						}
 					}
-					else if (array2[dictionary[FieldColumns.DataType]].ToLower() == "hosted" || array2[dictionary[FieldColumns.DataType]].ToLower() == "remote")
+					else if (fields[headings[FieldColumns.DataType]].ToLower() == "hosted" || fields[headings[FieldColumns.DataType]].ToLower() == "remote")
 					{
-						flag = true;
+						skipSection = true;
 					}
 				}
 				// Only the host node that is current when the loop ends is added.
-				devices.Add(bACnetHostDeviceNode);
+				devices.Add(hostNode);
 			}
 			return true;
 		}
@@ -502,7 +497,7 @@ namespace Zenvatix.Libs.SimplUtility
 		/// </summary>
 		private List<Substitution> GenerateSubstitutions(string deviceId, Dictionary<FieldColumns, int> headings, string[] fields)
 		{
-			List<Substitution> list = new List<Substitution>
+			List<Substitution> substitutions = new List<Substitution>
 			{
 				new Substitution
 				{
@@ -512,75 +507,75 @@ namespace Zenvatix.Libs.SimplUtility
 			};
 			if (headings.ContainsKey(FieldColumns.Substitutions) && headings[FieldColumns.Substitutions] < fields.Length && !string.IsNullOrEmpty(fields[headings[FieldColumns.Substitutions]]))
 			{
-				string[] array = fields[headings[FieldColumns.Substitutions]].Split('|');
-				foreach (string text in array)
+				string[] entries = fields[headings[FieldColumns.Substitutions]].Split('|');
+				foreach (string entry in entries)
 				{
-					string[] array2 = text.Split('=');
-					if (array2.Length == 2)
+					string[] pair = entry.Split('=');
+					if (pair.Length == 2)
 					{
-						list.Add(new Substitution
+						substitutions.Add(new Substitution
 						{
-							Pattern = array2[0],
-							Value = array2[1]
+							Pattern = pair[0],
+							Value = pair[1]
 						});
 					}
 					else
 					{
-						_errorList.Add($"Unable to parse the substitution paramater '{text}'. Possible substitution error!");
+						_errorList.Add($"Unable to parse the substitution paramater '{entry}'. Possible substitution error!");
 					}
 				}
 			}
-			return list;
+			return substitutions;
 		}
 
 		private BACnetHostDeviceNode CreateHostDeviceNode(Dictionary<FieldColumns, int> headings, string[] fields)
 		{
-			BACnetHostDeviceNode bACnetHostDeviceNode = new BACnetHostDeviceNode();
-			bACnetHostDeviceNode.Parameters = new List<ParameterNode>();
-			bACnetHostDeviceNode.Parameters.Add(new ParameterNode
+			BACnetHostDeviceNode hostNode = new BACnetHostDeviceNode();
+			hostNode.Parameters = new List<ParameterNode>();
+			hostNode.Parameters.Add(new ParameterNode
 			{
 				Name = "ObjectName",
 				Value = fields[headings[FieldColumns.Name]]
 			});
-			bACnetHostDeviceNode.Parameters.Add(new ParameterNode
+			hostNode.Parameters.Add(new ParameterNode
 			{
 				Name = "ObjectID",
 				Value = fields[headings[FieldColumns.ObjId]]
 			});
-			bACnetHostDeviceNode.Connections = new List<SignalNode>();
-			bACnetHostDeviceNode.Devices = new List<BACnetDeviceTreeNode>();
-			return bACnetHostDeviceNode;
+			hostNode.Connections = new List<SignalNode>();
+			hostNode.Devices = new List<BACnetDeviceTreeNode>();
+			return hostNode;
 		}
 
 		private BACnetRemoteHostDeviceNode CreateRemoteHostDeviceNode(Dictionary<FieldColumns, int> headings, string[] fields)
 		{
-			BACnetRemoteHostDeviceNode bACnetRemoteHostDeviceNode = new BACnetRemoteHostDeviceNode();
-			bACnetRemoteHostDeviceNode.Parameters = new List<ParameterNode>();
-			bACnetRemoteHostDeviceNode.Parameters.Add(new ParameterNode
+			BACnetRemoteHostDeviceNode remoteHostNode = new BACnetRemoteHostDeviceNode();
+			remoteHostNode.Parameters = new List<ParameterNode>();
+			remoteHostNode.Parameters.Add(new ParameterNode
 			{
 				Name = "ObjectID",
 				Value = fields[headings[FieldColumns.ObjId]]
 			});
-			bACnetRemoteHostDeviceNode.Connections = new List<SignalNode>();
-			bACnetRemoteHostDeviceNode.Devices = new List<BACnetDeviceTreeNode>();
-			return bACnetRemoteHostDeviceNode;
+			remoteHostNode.Connections = new List<SignalNode>();
+			remoteHostNode.Devices = new List<BACnetDeviceTreeNode>();
+			return remoteHostNode;
 		}
 
 		private BACnetHostedDeviceNode ProcessHostedRow(Dictionary<FieldColumns, int> headings, string[] fields, string deviceId, List<LogicNode> logic, List<Substitution> subs)
 		{
-			BACnetHostedDeviceNode bACnetHostedDeviceNode = new BACnetHostedDeviceNode();
-			bACnetHostedDeviceNode.Parameters = new List<ParameterNode>();
-			bACnetHostedDeviceNode.Parameters.Add(new ParameterNode
+			BACnetHostedDeviceNode hostedNode = new BACnetHostedDeviceNode();
+			hostedNode.Parameters = new List<ParameterNode>();
+			hostedNode.Parameters.Add(new ParameterNode
 			{
 				Name = "ObjectName",
 				Value = fields[headings[FieldColumns.Name]]
 			});
-			bACnetHostedDeviceNode.Parameters.Add(new ParameterNode
+			hostedNode.Parameters.Add(new ParameterNode
 			{
 				Name = "ObjectID",
 				Value = fields[headings[FieldColumns.ObjId]]
 			});
-			bACnetHostedDeviceNode.Connections = new List<SignalNode>();
+			hostedNode.Connections = new List<SignalNode>();
 			// The switch runs after ObjectName and ObjectID are added, so a template or CSV value
 			// can replace them by name. The template parameters are appended first and the CSV
 			// columns are applied afterwards, so a non-empty CSV cell overrides the template
@@ -588,40 +583,40 @@ namespace Zenvatix.Libs.SimplUtility
 			switch (fields[headings[FieldColumns.DataType]].ToLower())
 			{
 			case "ai":
-				bACnetHostedDeviceNode.DeviceCode = 3051;
-				ProcessDeviceManifest(bACnetHostedDeviceNode, headings, fields, subs);
-				ConditionalOverrideParameter(bACnetHostedDeviceNode.Parameters, headings, fields, FieldColumns.Units, "Units");
-				ConditionalOverrideParameter(bACnetHostedDeviceNode.Parameters, headings, fields, FieldColumns.COV, "COV Increment");
-				ConditionalOverrideParameter(bACnetHostedDeviceNode.Parameters, headings, fields, FieldColumns.Signed, "Signed");
-				ConditionalOverrideParameter(bACnetHostedDeviceNode.Parameters, headings, fields, FieldColumns.Decimals, "DecimalPlace");
+				hostedNode.DeviceCode = _HostedAnalogInputObjectCode;
+				ProcessDeviceManifest(hostedNode, headings, fields, subs);
+				ConditionalOverrideParameter(hostedNode.Parameters, headings, fields, FieldColumns.Units, "Units");
+				ConditionalOverrideParameter(hostedNode.Parameters, headings, fields, FieldColumns.COV, "COV Increment");
+				ConditionalOverrideParameter(hostedNode.Parameters, headings, fields, FieldColumns.Signed, "Signed");
+				ConditionalOverrideParameter(hostedNode.Parameters, headings, fields, FieldColumns.Decimals, "DecimalPlace");
 				break;
 			case "av":
-				bACnetHostedDeviceNode.DeviceCode = 3064;
-				ProcessDeviceManifest(bACnetHostedDeviceNode, headings, fields, subs);
-				ConditionalOverrideParameter(bACnetHostedDeviceNode.Parameters, headings, fields, FieldColumns.Units, "Units");
-				ConditionalOverrideParameter(bACnetHostedDeviceNode.Parameters, headings, fields, FieldColumns.COV, "COV Increment");
-				ConditionalOverrideParameter(bACnetHostedDeviceNode.Parameters, headings, fields, FieldColumns.Signed, "Signed");
-				ConditionalOverrideParameter(bACnetHostedDeviceNode.Parameters, headings, fields, FieldColumns.Decimals, "DecimalPlace");
+				hostedNode.DeviceCode = _HostedAnalogValueObjectCode;
+				ProcessDeviceManifest(hostedNode, headings, fields, subs);
+				ConditionalOverrideParameter(hostedNode.Parameters, headings, fields, FieldColumns.Units, "Units");
+				ConditionalOverrideParameter(hostedNode.Parameters, headings, fields, FieldColumns.COV, "COV Increment");
+				ConditionalOverrideParameter(hostedNode.Parameters, headings, fields, FieldColumns.Signed, "Signed");
+				ConditionalOverrideParameter(hostedNode.Parameters, headings, fields, FieldColumns.Decimals, "DecimalPlace");
 				break;
 			case "bi":
-				bACnetHostedDeviceNode.DeviceCode = 3049;
-				ProcessDeviceManifest(bACnetHostedDeviceNode, headings, fields, subs);
-				ConditionalOverrideParameter(bACnetHostedDeviceNode.Parameters, headings, fields, FieldColumns.Polarity, "Polarity");
+				hostedNode.DeviceCode = _HostedBinaryInputObjectCode;
+				ProcessDeviceManifest(hostedNode, headings, fields, subs);
+				ConditionalOverrideParameter(hostedNode.Parameters, headings, fields, FieldColumns.Polarity, "Polarity");
 				break;
 			case "bv":
-				bACnetHostedDeviceNode.DeviceCode = 3063;
-				ProcessDeviceManifest(bACnetHostedDeviceNode, headings, fields, subs);
+				hostedNode.DeviceCode = _HostedBinaryValueObjectCode;
+				ProcessDeviceManifest(hostedNode, headings, fields, subs);
 				break;
 			case "mi":
-				bACnetHostedDeviceNode.DeviceCode = 3053;
-				ProcessDeviceManifest(bACnetHostedDeviceNode, headings, fields, subs);
+				hostedNode.DeviceCode = _HostedMultistateInputObjectCode;
+				ProcessDeviceManifest(hostedNode, headings, fields, subs);
 				break;
 			case "mv":
-				bACnetHostedDeviceNode.DeviceCode = 3065;
-				ProcessDeviceManifest(bACnetHostedDeviceNode, headings, fields, subs);
+				hostedNode.DeviceCode = _HostedMultistateValueObjectCode;
+				ProcessDeviceManifest(hostedNode, headings, fields, subs);
 				break;
 			}
-			return bACnetHostedDeviceNode;
+			return hostedNode;
 		}
 
 		/// <summary>
@@ -630,96 +625,96 @@ namespace Zenvatix.Libs.SimplUtility
 		/// </summary>
 		private BACnetRemoteDeviceNode ProcessRemoteDeviceRow(Dictionary<FieldColumns, int> headings, string[] fields, string deviceId, List<LogicNode> logic, List<Substitution> subs)
 		{
-			BACnetRemoteDeviceNode bACnetRemoteDeviceNode = new BACnetRemoteDeviceNode();
-			bACnetRemoteDeviceNode.Parameters = new List<ParameterNode>();
-			bACnetRemoteDeviceNode.Parameters.Add(new ParameterNode
+			BACnetRemoteDeviceNode remoteNode = new BACnetRemoteDeviceNode();
+			remoteNode.Parameters = new List<ParameterNode>();
+			remoteNode.Parameters.Add(new ParameterNode
 			{
 				Name = "ObjectID",
 				Value = fields[headings[FieldColumns.ObjId]]
 			});
-			bACnetRemoteDeviceNode.Connections = new List<SignalNode>();
+			remoteNode.Connections = new List<SignalNode>();
 			switch (fields[headings[FieldColumns.DataType]].ToLower())
 			{
 			case "ai":
-				bACnetRemoteDeviceNode.DeviceCode = 3057;
-				ProcessDeviceManifest(bACnetRemoteDeviceNode, headings, fields, subs);
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.Signed, "Signed");
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.Decimals, "DecimalPlace");
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.CovSub, "Subscribe COV");
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.Scan, "Scan Rate");
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.Pri, "Priority");
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.CovLife, "COV Lifetime");
+				remoteNode.DeviceCode = _RemoteAnalogInputObjectCode;
+				ProcessDeviceManifest(remoteNode, headings, fields, subs);
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.Signed, "Signed");
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.Decimals, "DecimalPlace");
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.CovSub, "Subscribe COV");
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.Scan, "Scan Rate");
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.Pri, "Priority");
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.CovLife, "COV Lifetime");
 				break;
 			case "ao":
-				bACnetRemoteDeviceNode.DeviceCode = 3058;
-				ProcessDeviceManifest(bACnetRemoteDeviceNode, headings, fields, subs);
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.Signed, "Signed");
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.Decimals, "DecimalPlace");
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.CovSub, "Subscribe COV");
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.Scan, "Scan Rate");
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.Pri, "Priority");
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.CovLife, "COV Lifetime");
+				remoteNode.DeviceCode = _RemoteAnalogOutputObjectCode;
+				ProcessDeviceManifest(remoteNode, headings, fields, subs);
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.Signed, "Signed");
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.Decimals, "DecimalPlace");
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.CovSub, "Subscribe COV");
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.Scan, "Scan Rate");
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.Pri, "Priority");
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.CovLife, "COV Lifetime");
 				break;
 			case "av":
-				bACnetRemoteDeviceNode.DeviceCode = 3067;
-				ProcessDeviceManifest(bACnetRemoteDeviceNode, headings, fields, subs);
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.Signed, "Signed");
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.Decimals, "DecimalPlace");
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.CovSub, "Subscribe COV");
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.Scan, "Scan Rate");
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.Pri, "Priority");
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.CovLife, "COV Lifetime");
+				remoteNode.DeviceCode = _RemoteAnalogValueObjectCode;
+				ProcessDeviceManifest(remoteNode, headings, fields, subs);
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.Signed, "Signed");
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.Decimals, "DecimalPlace");
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.CovSub, "Subscribe COV");
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.Scan, "Scan Rate");
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.Pri, "Priority");
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.CovLife, "COV Lifetime");
 				break;
 			case "bi":
-				bACnetRemoteDeviceNode.DeviceCode = 3055;
-				ProcessDeviceManifest(bACnetRemoteDeviceNode, headings, fields, subs);
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.CovSub, "Subscribe COV");
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.Scan, "Scan Rate");
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.Pri, "Priority");
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.CovLife, "COV Lifetime");
+				remoteNode.DeviceCode = _RemoteBinaryInputObjectCode;
+				ProcessDeviceManifest(remoteNode, headings, fields, subs);
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.CovSub, "Subscribe COV");
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.Scan, "Scan Rate");
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.Pri, "Priority");
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.CovLife, "COV Lifetime");
 				break;
 			case "bo":
-				bACnetRemoteDeviceNode.DeviceCode = 3056;
-				ProcessDeviceManifest(bACnetRemoteDeviceNode, headings, fields, subs);
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.CovSub, "Subscribe COV");
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.Scan, "Scan Rate");
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.Pri, "Priority");
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.CovLife, "COV Lifetime");
+				remoteNode.DeviceCode = _RemoteBinaryOutputObjectCode;
+				ProcessDeviceManifest(remoteNode, headings, fields, subs);
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.CovSub, "Subscribe COV");
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.Scan, "Scan Rate");
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.Pri, "Priority");
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.CovLife, "COV Lifetime");
 				break;
 			case "bv":
-				bACnetRemoteDeviceNode.DeviceCode = 3066;
-				ProcessDeviceManifest(bACnetRemoteDeviceNode, headings, fields, subs);
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.CovSub, "Subscribe COV");
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.Scan, "Scan Rate");
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.Pri, "Priority");
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.CovLife, "COV Lifetime");
+				remoteNode.DeviceCode = _RemoteBinaryValueObjectCode;
+				ProcessDeviceManifest(remoteNode, headings, fields, subs);
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.CovSub, "Subscribe COV");
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.Scan, "Scan Rate");
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.Pri, "Priority");
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.CovLife, "COV Lifetime");
 				break;
 			case "mi":
-				bACnetRemoteDeviceNode.DeviceCode = 3059;
-				ProcessDeviceManifest(bACnetRemoteDeviceNode, headings, fields, subs);
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.CovSub, "Subscribe COV");
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.Scan, "Scan Rate");
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.Pri, "Priority");
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.CovLife, "COV Lifetime");
+				remoteNode.DeviceCode = _RemoteMultistateInputObjectCode;
+				ProcessDeviceManifest(remoteNode, headings, fields, subs);
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.CovSub, "Subscribe COV");
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.Scan, "Scan Rate");
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.Pri, "Priority");
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.CovLife, "COV Lifetime");
 				break;
 			case "mv":
-				bACnetRemoteDeviceNode.DeviceCode = 3068;
-				ProcessDeviceManifest(bACnetRemoteDeviceNode, headings, fields, subs);
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.CovSub, "Subscribe COV");
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.Scan, "Scan Rate");
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.Pri, "Priority");
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.CovLife, "COV Lifetime");
+				remoteNode.DeviceCode = _RemoteMultistateValueObjectCode;
+				ProcessDeviceManifest(remoteNode, headings, fields, subs);
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.CovSub, "Subscribe COV");
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.Scan, "Scan Rate");
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.Pri, "Priority");
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.CovLife, "COV Lifetime");
 				break;
 			case "mo":
-				bACnetRemoteDeviceNode.DeviceCode = 3060;
-				ProcessDeviceManifest(bACnetRemoteDeviceNode, headings, fields, subs);
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.CovSub, "Subscribe COV");
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.Scan, "Scan Rate");
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.Pri, "Priority");
-				ConditionalOverrideParameter(bACnetRemoteDeviceNode.Parameters, headings, fields, FieldColumns.CovLife, "COV Lifetime");
+				remoteNode.DeviceCode = _RemoteMultistateOutputObjectCode;
+				ProcessDeviceManifest(remoteNode, headings, fields, subs);
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.CovSub, "Subscribe COV");
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.Scan, "Scan Rate");
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.Pri, "Priority");
+				ConditionalOverrideParameter(remoteNode.Parameters, headings, fields, FieldColumns.CovLife, "COV Lifetime");
 				break;
 			}
-			return bACnetRemoteDeviceNode;
+			return remoteNode;
 		}
 
 		/// <summary>
@@ -730,35 +725,35 @@ namespace Zenvatix.Libs.SimplUtility
 		{
 			if (headings.ContainsKey(FieldColumns.DeviceManifest) && headings[FieldColumns.DeviceManifest] < fields.Length && !string.IsNullOrEmpty(fields[headings[FieldColumns.DeviceManifest]]))
 			{
-				string text = fields[headings[FieldColumns.DeviceManifest]];
+				string manifestName = fields[headings[FieldColumns.DeviceManifest]];
 				// The file name is resolved against the folder of the current CSV, because
 				// ArgDescriptors carries _filePath.
-				string text2 = GetWorkingDirectory(ArgDescriptors) + "\\" + text;
-				if (File.Exists(text2))
+				string manifestPath = GetWorkingDirectory(ArgDescriptors) + "\\" + manifestName;
+				if (File.Exists(manifestPath))
 				{
 					Manifest manifest;
 					try
 					{
-						using (FileStream stream = new FileStream(text2, FileMode.Open, FileAccess.Read, FileShare.Read))
+						using (FileStream stream = new FileStream(manifestPath, FileMode.Open, FileAccess.Read, FileShare.Read))
 						{
 							manifest = (Manifest)new XmlSerializer(typeof(Manifest)).Deserialize(stream);
 						}
 					}
 					catch (Exception ex)
 					{
-						_errorList.Add(string.Format("Failed to load the manifest '{0}': {1}", text, ex.Message));
+						_errorList.Add(string.Format("Failed to load the manifest '{0}': {1}", manifestName, ex.Message));
 						return false;
 					}
 					BACnetDeviceTreeNode deviceFromManifest = GetDeviceFromManifest(manifest);
 					if (deviceFromManifest == null)
 					{
-						_errorList.Add(string.Format("The manifest '{0}' did not include a device defintion.", text));
+						_errorList.Add(string.Format("The manifest '{0}' did not include a device defintion.", manifestName));
 						return false;
 					}
 					// A DeviceCode mismatch is logged, but the template is still applied.
 					if (node.DeviceCode != deviceFromManifest.DeviceCode)
 					{
-						_errorList.Add(string.Format("The manifest '{0}' device does not match the specified BACnet datatype", text));
+						_errorList.Add(string.Format("The manifest '{0}' device does not match the specified BACnet datatype", manifestName));
 					}
 					if (!string.IsNullOrEmpty(deviceFromManifest.DeviceName))
 					{
@@ -806,7 +801,7 @@ namespace Zenvatix.Libs.SimplUtility
 				}
 				else
 				{
-					_errorList.Add(string.Format("Failed to load the manifest '{0}': File not found!", text));
+					_errorList.Add(string.Format("Failed to load the manifest '{0}': File not found!", manifestName));
 					return false;
 				}
 			}
@@ -826,12 +821,12 @@ namespace Zenvatix.Libs.SimplUtility
 			}
 			if (substitutions != null)
 			{
-				string text = template;
+				string result = template;
 				foreach (Substitution substitution in substitutions)
 				{
-					text = text.Replace("%" + substitution.Pattern + "%", substitution.Value);
+					result = result.Replace("%" + substitution.Pattern + "%", substitution.Value);
 				}
-				return text;
+				return result;
 			}
 			return template;
 		}
@@ -845,21 +840,21 @@ namespace Zenvatix.Libs.SimplUtility
 		{
 			if (manifest != null && manifest.Devices != null && manifest.Devices.BACnetDevices != null && manifest.Devices.BACnetDevices.Count > 0)
 			{
-				BACnetDeviceTreeNode bACnetDeviceTreeNode = manifest.Devices.BACnetDevices[0];
-				if (bACnetDeviceTreeNode is BACnetHostDeviceNode)
+				BACnetDeviceTreeNode firstDevice = manifest.Devices.BACnetDevices[0];
+				if (firstDevice is BACnetHostDeviceNode)
 				{
-					BACnetHostDeviceNode bACnetHostDeviceNode = bACnetDeviceTreeNode as BACnetHostDeviceNode;
-					if (bACnetHostDeviceNode.Devices != null && bACnetHostDeviceNode.Devices.Count > 0)
+					BACnetHostDeviceNode hostNode = firstDevice as BACnetHostDeviceNode;
+					if (hostNode.Devices != null && hostNode.Devices.Count > 0)
 					{
-						return bACnetHostDeviceNode.Devices[0] as BACnetHostedDeviceNode;
+						return hostNode.Devices[0] as BACnetHostedDeviceNode;
 					}
 				}
-				else if (bACnetDeviceTreeNode is BACnetRemoteHostDeviceNode)
+				else if (firstDevice is BACnetRemoteHostDeviceNode)
 				{
-					BACnetRemoteHostDeviceNode bACnetRemoteHostDeviceNode = bACnetDeviceTreeNode as BACnetRemoteHostDeviceNode;
-					if (bACnetRemoteHostDeviceNode.Devices != null && bACnetRemoteHostDeviceNode.Devices.Count > 0)
+					BACnetRemoteHostDeviceNode remoteHostNode = firstDevice as BACnetRemoteHostDeviceNode;
+					if (remoteHostNode.Devices != null && remoteHostNode.Devices.Count > 0)
 					{
-						return bACnetRemoteHostDeviceNode.Devices[0] as BACnetRemoteDeviceNode;
+						return remoteHostNode.Devices[0] as BACnetRemoteDeviceNode;
 					}
 				}
 			}
@@ -901,7 +896,7 @@ namespace Zenvatix.Libs.SimplUtility
 		{
 			if (headings.ContainsKey(col) && headings[col] < fields.Length && !string.IsNullOrEmpty(fields[headings[col]]))
 			{
-				ParameterNode parameterNode = paramList.FirstOrDefault((ParameterNode p) => p.Name == paramName);
+				ParameterNode parameterNode = paramList.FirstOrDefault(p => p.Name == paramName);
 				if (parameterNode != null)
 				{
 					parameterNode.Value = fields[headings[col]];
