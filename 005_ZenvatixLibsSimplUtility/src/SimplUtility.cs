@@ -3,7 +3,6 @@ using SIMPLManifest;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Xml;
 using System.Xml.Serialization;
 
@@ -1269,10 +1268,9 @@ namespace Zenvatix.Libs.SimplUtility
                 return false;
             }
 
-            // manifest.Logic is null-checked twice, which has the same effect as a single check.
-            if (manifest.Logic != null && manifest.Logic  != null && manifest.Logic .Count > 0)
+            if (manifest.Logic != null && manifest.Logic.Count > 0)
             {
-                if (!AddLogic(parentHandle, manifest.Logic , resolver, null, workingDir, outFilePath, false))
+                if (!AddLogic(parentHandle, manifest.Logic, resolver, null, workingDir, outFilePath, false))
                 {
                     return false;
                 }
@@ -1860,11 +1858,11 @@ namespace Zenvatix.Libs.SimplUtility
             int pos = 1;
             // Devices fill the carrier's slots in order from 1. Nodes that are not remote devices
             // are skipped, and their slots are not used.
-            foreach (BACnetDeviceTreeNode cresDevice in bacNode.Devices)
+            foreach (BACnetDeviceTreeNode device in bacNode.Devices)
             {
-                if (cresDevice is BACnetRemoteDeviceNode)
+                if (device is BACnetRemoteDeviceNode)
                 {
-                    bacRDevice = cresDevice as BACnetRemoteDeviceNode;
+                    bacRDevice = device as BACnetRemoteDeviceNode;
 
                     string desc = string.IsNullOrEmpty(bacRDevice.DeviceName) ? bacRDevice.DeviceType : bacRDevice.DeviceName;
 
@@ -1919,11 +1917,11 @@ namespace Zenvatix.Libs.SimplUtility
 
             bool retVal = true;
             int pos = 1;
-            foreach (BACnetDeviceTreeNode cresDevice in bacNode.Devices)
+            foreach (BACnetDeviceTreeNode device in bacNode.Devices)
             {
-                if (cresDevice is BACnetHostedDeviceNode)
+                if (device is BACnetHostedDeviceNode)
                 {
-                    bacDevice = cresDevice as BACnetHostedDeviceNode;
+                    bacDevice = device as BACnetHostedDeviceNode;
 
                     string desc = string.IsNullOrEmpty(bacDevice.DeviceName) ? bacDevice.DeviceType : bacDevice.DeviceName;
 
@@ -1972,81 +1970,81 @@ namespace Zenvatix.Libs.SimplUtility
 
         private bool ResolveDevices(IResolver resolver, List<EthernetDeviceTreeNode> ethDevices, int deviceNode, Dictionary<string, string> oldSubstitutions, string workingDir, string outFilePath)
         {
-            foreach (EthernetDeviceTreeNode cresDevice in ethDevices)
+            foreach (EthernetDeviceTreeNode ethDevice in ethDevices)
             {
-                if (cresDevice is EthernetDeviceNode)
+                if (ethDevice is EthernetDeviceNode)
                 {
-                    EthernetDeviceNode cresNode = cresDevice as EthernetDeviceNode;
+                    EthernetDeviceNode ethNode = ethDevice as EthernetDeviceNode;
 
-                    string desc = string.IsNullOrEmpty(cresNode.DeviceName) ? cresNode.DeviceType : cresNode.DeviceName;
-                    int cresCode = cresNode.DeviceCode == null ? 0 : cresNode.DeviceCode.Value;
-                    int childHandle = ResolveDevices(resolver, deviceNode, cresNode.DeviceType, cresCode, cresNode.Address, desc);
+                    string desc = string.IsNullOrEmpty(ethNode.DeviceName) ? ethNode.DeviceType : ethNode.DeviceName;
+                    int ethCode = ethNode.DeviceCode == null ? 0 : ethNode.DeviceCode.Value;
+                    int childHandle = ResolveDevices(resolver, deviceNode, ethNode.DeviceType, ethCode, ethNode.Address, desc);
                     if (childHandle <= 0)
                     {
-                        DoLog(LogLevel.Error, string.Format("Could not load device type '{0}'", cresNode.DeviceType));
+                        DoLog(LogLevel.Error, string.Format("Could not load device type '{0}'", ethNode.DeviceType));
                         return false;
                     }
-                    if (!string.IsNullOrEmpty(cresNode.DeviceLocation))
-                        simplWindows.setDeviceLocation(childHandle, cresNode.DeviceLocation);
+                    if (!string.IsNullOrEmpty(ethNode.DeviceLocation))
+                        simplWindows.setDeviceLocation(childHandle, ethNode.DeviceLocation);
 
                     string devId = simplWindows.GetCurrID(childHandle);
-                    if (!string.IsNullOrEmpty(cresNode.Address) && cresNode.Address != devId)
+                    if (!string.IsNullOrEmpty(ethNode.Address) && ethNode.Address != devId)
                     {
-                        if (simplWindows.SetCurrID(childHandle, FixAddress(resolver, desc, childHandle, cresNode.Address)) != 0)
+                        if (simplWindows.SetCurrID(childHandle, FixAddress(resolver, desc, childHandle, ethNode.Address)) != 0)
                         {
-                            DoLog(LogLevel.Error, string.Format("Could not set Cresnet ID for '{0}' to '{1}' - maybe it does not have one.", cresNode.DeviceType, cresNode.Address));
+                            DoLog(LogLevel.Error, string.Format("Could not set Cresnet ID for '{0}' to '{1}' - maybe it does not have one.", ethNode.DeviceType, ethNode.Address));
                             return false;
                         }
                     }
 
                     int childSlot = simplWindows.getSymbolHandle(childHandle);
 
-                    if (cresNode.Connections != null && cresNode.Connections.Count > 0)
+                    if (ethNode.Connections != null && ethNode.Connections.Count > 0)
                     {
-                        if (!AddConnections(childSlot, cresNode.Connections, oldSubstitutions))
+                        if (!AddConnections(childSlot, ethNode.Connections, oldSubstitutions))
                         {
                             return false;
                         }
                     }
-                    if (cresNode.Parameters != null && cresNode.Parameters.Count > 0)
+                    if (ethNode.Parameters != null && ethNode.Parameters.Count > 0)
                     {
-                        if (!ApplyParameters(childSlot, cresNode.Parameters, oldSubstitutions))
+                        if (!ApplyParameters(childSlot, ethNode.Parameters, oldSubstitutions))
                         {
                             return false;
                         }
                     }
 
-                    if (cresNode.DeviceExtenders != null && cresNode.DeviceExtenders.Count > 0)
+                    if (ethNode.DeviceExtenders != null && ethNode.DeviceExtenders.Count > 0)
                     {
                         // Let's check if it already exists.
-                        if (!AddLogic(childSlot, new List<LogicNode>(cresNode.DeviceExtenders), resolver, oldSubstitutions, 
+                        if (!AddLogic(childSlot, new List<LogicNode>(ethNode.DeviceExtenders), resolver, oldSubstitutions, 
                                 workingDir, outFilePath, true))
                         {
                             return false;
                         }
                     }
 
-                    if (cresNode.SmartObjects != null && cresNode.SmartObjects.Count > 0)
+                    if (ethNode.SmartObjects != null && ethNode.SmartObjects.Count > 0)
                     {
-                        if (!AddConnections(childSlot, cresNode.SmartObjects,
+                        if (!AddConnections(childSlot, ethNode.SmartObjects,
                             resolver, oldSubstitutions, workingDir, outFilePath))
                             return false;
                     }
 
-                    if (cresNode.SubDevices != null && cresNode.SubDevices.Count > 0)
+                    if (ethNode.SubDevices != null && ethNode.SubDevices.Count > 0)
                     {
-                        if (!ResolveDevices(resolver, cresNode.SubDevices, childHandle, oldSubstitutions, workingDir, outFilePath))
+                        if (!ResolveDevices(resolver, ethNode.SubDevices, childHandle, oldSubstitutions, workingDir, outFilePath))
                         {
                             return false;
                         }
                     }
                 }
-                else if (cresDevice is ExternalEthernetDeviceNode)
+                else if (ethDevice is ExternalEthernetDeviceNode)
                 {
-                    ExternalEthernetDeviceNode cresNode = cresDevice as ExternalEthernetDeviceNode;
-                    if (cresNode != null)
+                    ExternalEthernetDeviceNode ethNode = ethDevice as ExternalEthernetDeviceNode;
+                    if (ethNode != null)
                     {
-                        string filePath = string.IsNullOrEmpty(workingDir) ? cresNode.ExternalManifest : System.IO.Path.Combine(workingDir, cresNode.ExternalManifest);
+                        string filePath = string.IsNullOrEmpty(workingDir) ? ethNode.ExternalManifest : System.IO.Path.Combine(workingDir, ethNode.ExternalManifest);
                         if (!File.Exists(filePath))
                         {
                             DoLog(LogLevel.Error, "Inclusive Ethernet device manifest: " + filePath + " - could not be found, aborting load.");
@@ -2056,12 +2054,12 @@ namespace Zenvatix.Libs.SimplUtility
                         Manifest incManifest = Deserialize(filePath);
                         if (incManifest == null)
                         {
-                            DoLog(LogLevel.Error, "Inclusive Ethernet device manifest: " + Path.GetFileName(cresNode.ExternalManifest) + " - could not be loaded, aborting load.");
+                            DoLog(LogLevel.Error, "Inclusive Ethernet device manifest: " + Path.GetFileName(ethNode.ExternalManifest) + " - could not be loaded, aborting load.");
                             return false;
                         }
                         if (incManifest.Devices == null || incManifest.Devices.EthernetDevices == null || incManifest.Devices.EthernetDevices.Count == 0)
                         {
-                            DoLog(LogLevel.Error, "Inclusive Ethernet device manifest: " + Path.GetFileName(cresNode.ExternalManifest) + " has no matching devices. Ignored.");
+                            DoLog(LogLevel.Error, "Inclusive Ethernet device manifest: " + Path.GetFileName(ethNode.ExternalManifest) + " has no matching devices. Ignored.");
                             return true;
                         }
 
@@ -2071,9 +2069,9 @@ namespace Zenvatix.Libs.SimplUtility
                         else
                             newSubs = new Dictionary<string, string>();
 
-                        if (cresNode.Substitutions != null)
+                        if (ethNode.Substitutions != null)
                         {
-                            foreach (Substitution sub in cresNode.Substitutions)
+                            foreach (Substitution sub in ethNode.Substitutions)
                             {
                                 if (newSubs.ContainsKey(sub.Pattern))
                                     newSubs[sub.Pattern] = sub.Value;
@@ -2082,14 +2080,14 @@ namespace Zenvatix.Libs.SimplUtility
                             }
                         }
 
-                        if (!string.IsNullOrEmpty(cresNode.Address))
-                            incManifest.Devices.EthernetDevices[0].Address = cresNode.Address;
-                        if (!string.IsNullOrEmpty(cresNode.DeviceName))
-                            incManifest.Devices.EthernetDevices[0].DeviceName = cresNode.DeviceName;
-                        if (!string.IsNullOrEmpty(cresNode.DeviceLocation))
-                            incManifest.Devices.EthernetDevices[0].DeviceLocation = cresNode.DeviceLocation;
-                        if (!string.IsNullOrEmpty(cresNode.IpAddress))
-                            incManifest.Devices.EthernetDevices[0].IpAddress = cresNode.IpAddress;
+                        if (!string.IsNullOrEmpty(ethNode.Address))
+                            incManifest.Devices.EthernetDevices[0].Address = ethNode.Address;
+                        if (!string.IsNullOrEmpty(ethNode.DeviceName))
+                            incManifest.Devices.EthernetDevices[0].DeviceName = ethNode.DeviceName;
+                        if (!string.IsNullOrEmpty(ethNode.DeviceLocation))
+                            incManifest.Devices.EthernetDevices[0].DeviceLocation = ethNode.DeviceLocation;
+                        if (!string.IsNullOrEmpty(ethNode.IpAddress))
+                            incManifest.Devices.EthernetDevices[0].IpAddress = ethNode.IpAddress;
 
                         if (!ResolveDevices(resolver, incManifest.Devices.EthernetDevices, deviceNode, newSubs, System.IO.Path.GetDirectoryName(filePath), outFilePath))
                         {
@@ -2104,7 +2102,7 @@ namespace Zenvatix.Libs.SimplUtility
                 }
                 else
                 {
-                    DoLog(LogLevel.Error, "The type of device node has not been implemented yet: " + cresDevice.GetType().ToString());
+                    DoLog(LogLevel.Error, "The type of device node has not been implemented yet: " + ethDevice.GetType().ToString());
                     return false;
                 }
             }
