@@ -267,8 +267,8 @@ namespace DinDaliTransformer
             }
             // The parsed value only checks that the port is a number. The raw string is what goes
             // into the HostPort parameter.
-            int _simplHomePort;
-            if (!Int32.TryParse(simplHomePort, out _simplHomePort))
+            int portNumber;
+            if (!Int32.TryParse(simplHomePort, out portNumber))
             {
                 _errorList.Add("The SIMPL Home host port number must be a number.");
                 return null;
@@ -329,7 +329,7 @@ namespace DinDaliTransformer
                 },
                 Parameters = new List<ParameterNode>
                 {
-                    new ParameterNode {Name = "HostPort", Value = simplHomePort.ToString() +"d" }
+                    new ParameterNode {Name = "HostPort", Value = simplHomePort + "d" }
                 }
             };
             manifest.Logic.Add(simplHomeHost);
@@ -359,8 +359,8 @@ namespace DinDaliTransformer
                     bool allFilesPresent = true;
 
                     // Look for all the files we need, and produce errors if any are not present.
-                    var simpHomeHostUsp = archive.Entries.FirstOrDefault(e => e.Name == "Zenvatix.Ccd.SimplHomeHost.clz");
-                    if (simpHomeHostUsp == null)
+                    var simpHomeHostClz = archive.Entries.FirstOrDefault(e => e.Name == "Zenvatix.Ccd.SimplHomeHost.clz");
+                    if (simpHomeHostClz == null)
                     {
                         _errorList.Add("The SIMPL Home Host clz file is missing from the SIMPL Home Zip file.");
                         allFilesPresent = false;
@@ -404,7 +404,7 @@ namespace DinDaliTransformer
                     // The clz entry goes first. simpHomeHostFiles[0] below must be a "SIMPL Home
                     // Host" entry, and the usp, ush and umc checks above make sure that list is
                     // not empty.
-                    var simplHomeFiles = new List<ZipArchiveEntry> { simpHomeHostUsp }.Concat(simpHomeHostFiles).Concat(simpHomeLightFiles).ToList();
+                    var simplHomeFiles = new List<ZipArchiveEntry> { simpHomeHostClz }.Concat(simpHomeHostFiles).Concat(simpHomeLightFiles).ToList();
 
                     // Save the PDF file if a PDF is found.
                     var pdfFile = archive.Entries.FirstOrDefault(e => e.Name == "Zenvatix.Ccd.SimplHomePlatform.pdf");
