@@ -89,10 +89,8 @@ namespace Zenvatix.Apps.ConfigToCode.ViewModels
         {
             Value = param.ArgValue as string;
 
-            // ArgData must be a Dictionary<string, object> holding a List<string> under "options";
-            // anything else throws here.
-            Dictionary<string, object> dictionary = (Dictionary<string, object>)param.ArgData;
-            List<string> options = (List<string>)dictionary["options"];
+            // ArgData must hold a List<string> under "options"; anything else throws here.
+            List<string> options = (List<string>)param.ArgData["options"];
             foreach(string s in options)
             {
                 _options.Add(s);
@@ -193,9 +191,9 @@ namespace Zenvatix.Apps.ConfigToCode.ViewModels
 
             // ArgData is optional; when it has a "Filter" entry, that value is used as the dialog
             // filter string.
-            if ((param.ArgData != null) && (((Dictionary<string, object>)param.ArgData).ContainsKey("Filter")))
+            if ((param.ArgData != null) && param.ArgData.ContainsKey("Filter"))
             {
-                this._fileFilter = (string)((Dictionary<string, object>)param.ArgData)["Filter"];
+                this._fileFilter = (string)param.ArgData["Filter"];
             }
             else
             {
