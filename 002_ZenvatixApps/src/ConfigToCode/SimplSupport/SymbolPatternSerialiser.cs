@@ -224,8 +224,7 @@ namespace Zenvatix.Apps.ConfigToCode.SimplSupport
                     break;
 
                 case ParseToken.InputType:
-                    var values = SymbolPatternCue.GetCueTypeFromString(value);
-                    _tmpSymbol.SetCueType(_tmpSymbol.InputBlocks, index1, index2, values);
+                    _tmpSymbol.SetCueType(_tmpSymbol.InputBlocks, index1, index2, SymbolPatternCue.GetCueTypeFromString(value));
                     break;
 
                 case ParseToken.InputMin:
@@ -278,8 +277,7 @@ namespace Zenvatix.Apps.ConfigToCode.SimplSupport
                     break;
 
                 case ParseToken.OutputType:
-                    var values2 = SymbolPatternCue.GetCueTypeFromString(value);
-                    _tmpSymbol.SetCueType(_tmpSymbol.OutputBlocks, index1, index2, values2);
+                    _tmpSymbol.SetCueType(_tmpSymbol.OutputBlocks, index1, index2, SymbolPatternCue.GetCueTypeFromString(value));
                     break;
 
                 case ParseToken.OutputMin:

@@ -129,8 +129,8 @@ namespace Zenvatix.Apps.ConfigToCode.SimplSupport
         {
             // The name must match a Transport member exactly, with the same case. Otherwise
             // Enum.Parse throws ArgumentException.
-            DevicePattern.Transport x = (DevicePattern.Transport)Enum.Parse(typeof(DevicePattern.Transport), transport);
-            return _ioDevLibTio.FindSlotIndexForTransport(devCode, x, startSlot, out newSlotDevCodes);
+            DevicePattern.Transport slotTransport = (DevicePattern.Transport)Enum.Parse(typeof(DevicePattern.Transport), transport);
+            return _ioDevLibTio.FindSlotIndexForTransport(devCode, slotTransport, startSlot, out newSlotDevCodes);
         }
 
         public string ResolveSymbolComment(string filePath, int symHandle)
