@@ -8,7 +8,7 @@ using Zenvatix.Apps.ConfigToCode.ViewModels;
 using Zenvatix.Libs.SimplUtility;
 
 /// <summary>
-/// The program's jobs through MainWindowViewModel, with the library paths from the tests' App.config.
+/// What the program does, through MainWindowViewModel, with the library paths from the tests' App.config.
 /// </summary>
 public class ProgramTests
 {
